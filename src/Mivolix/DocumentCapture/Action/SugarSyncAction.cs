@@ -57,7 +57,7 @@ namespace Mivolix.DocumentCapture.Action
         /// <summary>
         /// Host of SugarSync
         /// </summary>
-        const string Host = @"https://api.sugarsync.com";
+        static string Host => Environment.GetEnvironmentVariable("SUGARSYNC_HOST") ?? @"https://api.sugarsync.com";
 
         private const string TmpFileOriginalName = "TmpFileOriginalName";
 
@@ -639,7 +639,7 @@ namespace Mivolix.DocumentCapture.Action
             else if (String.Compare(fileExtension, ".tiff", StringComparison.OrdinalIgnoreCase) == 0)
                 return "image/tiff";
             else if (String.Compare(fileExtension, ".jpg", StringComparison.OrdinalIgnoreCase) == 0)
-                return "image/tiff";
+                return "image/jpeg";
             else if (String.Compare(fileExtension, ".bmp", StringComparison.OrdinalIgnoreCase) == 0)
                 return "image/bmp";
             else if (String.Compare(fileExtension, ".zip", StringComparison.OrdinalIgnoreCase) == 0)
