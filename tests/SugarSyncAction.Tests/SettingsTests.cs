@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Xml;
 using Mivolix.Action;
 using Mivolix.DocumentCapture.Action;
 using Xunit;
@@ -88,6 +89,24 @@ namespace SugarSyncAction.Tests
             Assert.Equal(string.Empty, loaded.Password);
             Assert.Equal(SugarSyncFolderType.WebArchive, loaded.FolderType);
             Assert.Equal("Scans/2026", loaded.Folder);
+        }
+
+        [Fact]
+        public void LoadStopsAtTheEndOfAnActionWithoutSettings()
+        {
+            foreach (string action in new string[] { "<SugarSyncAction/>", "<SugarSyncAction></SugarSyncAction>" })
+            {
+                using (XmlReader reader = XmlReader.Create(new StringReader("<Actions>" + action + "<Name>other</Name></Actions>")))
+                {
+                    reader.ReadToDescendant("SugarSyncAction");
+                    SugarSyncActionImpl loaded = new SugarSyncActionImpl();
+
+                    loaded.ReadXml(reader);
+
+                    Assert.Null(loaded.Name);
+                    Assert.Equal("Name", reader.Name);
+                }
+            }
         }
     }
 }

@@ -29,8 +29,13 @@ namespace Mivolix.Action
         public static void ParseTree(XmlReader reader, System.Collections.Generic.Dictionary<string, XmlElementFoundEventHandler> handlers, string rootElementName)
         {
             int currentDepth = reader.Depth;
+            bool isEmpty = reader.IsEmptyElement;
             reader.Read();
-            do
+            if (isEmpty)
+                return;
+            while (!(currentDepth == reader.Depth &&
+                                   reader.NodeType == XmlNodeType.EndElement &&
+                                   reader.Name.Equals(rootElementName)))
             {
                 if (handlers.ContainsKey(reader.Name))
                 {
@@ -46,9 +51,7 @@ namespace Mivolix.Action
                 if (reader.EOF)
                     return;
 
-            } while (!(currentDepth == reader.Depth &&
-                                   reader.NodeType == XmlNodeType.EndElement &&
-                                   reader.Name.Equals(rootElementName)));
+            }
             reader.ReadEndElement();
         }
 
