@@ -78,7 +78,7 @@ namespace Mivolix.Action
 
         private static void GetKeyIV(string password, int keyBitSize, 
                                      out byte[] key, 
-                                     int bolckBitSize, out byte[] iv)
+                                     int blockBitSize, out byte[] iv)
         {
             // Default Salt string
             byte[] bsalt = System.Text.Encoding.UTF8.GetBytes("SALT_PLACEHOLDER");
@@ -86,7 +86,7 @@ namespace Mivolix.Action
             keyGenerator.IterationCount = 1000;
 
             key = keyGenerator.GetBytes(keyBitSize / 8);
-            iv = keyGenerator.GetBytes(bolckBitSize / 8);
+            iv = keyGenerator.GetBytes(blockBitSize / 8);
         }
 
         #endregion
@@ -106,18 +106,18 @@ namespace Mivolix.Action
                 EncryptorData.Key = key;
                 EncryptorData.IV = iv;
 
-                using (FileStream fSource = new FileStream(outputFilePath, FileMode.Create, FileAccess.Write))
+                using (FileStream fDestination = new FileStream(outputFilePath, FileMode.Create, FileAccess.Write))
                 {
                     ICryptoTransform transform = EncryptorData.CreateEncryptor();
-                    using (CryptoStream EncryptStream = new CryptoStream(fSource, transform, CryptoStreamMode.Write))
+                    using (CryptoStream EncryptStream = new CryptoStream(fDestination, transform, CryptoStreamMode.Write))
                     {
-                        using (FileStream fileStrimInput = new FileStream(inputFilePath, FileMode.Open, FileAccess.Read))
+                        using (FileStream inputStream = new FileStream(inputFilePath, FileMode.Open, FileAccess.Read))
                         {
 
                             byte[] Buffer = new byte[1024];
                             int ReadLen;
 
-                            while ((ReadLen = fileStrimInput.Read(Buffer, 0, Buffer.Length)) > 0)
+                            while ((ReadLen = inputStream.Read(Buffer, 0, Buffer.Length)) > 0)
                             {
                                 EncryptStream.Write(Buffer, 0, ReadLen);
                             }
@@ -151,14 +151,14 @@ namespace Mivolix.Action
 
 
                     CryptoStream DecryptStream = new CryptoStream(fSource, transform, CryptoStreamMode.Read);
-                    using (FileStream fileStrimOutput = new FileStream(outputFilePath, FileMode.Create, FileAccess.Write))
+                    using (FileStream outputStream = new FileStream(outputFilePath, FileMode.Create, FileAccess.Write))
                     {
                         byte[] Buffer = new byte[1024];
                         int ReadLen;
 
                         while ((ReadLen = DecryptStream.Read(Buffer, 0, Buffer.Length)) > 0)
                         {
-                            fileStrimOutput.Write(Buffer, 0, ReadLen);
+                            outputStream.Write(Buffer, 0, ReadLen);
                         }
 
                         DecryptStream.Close();
@@ -194,8 +194,7 @@ namespace Mivolix.Action
 
                     using (StreamReader reader = new StreamReader(DecryptStream, System.Text.Encoding.UTF8))
                     {
-                        string text = reader.ReadToEnd();
-                        return text;
+                        return reader.ReadToEnd();
                     }
                 }
             }
@@ -214,27 +213,27 @@ namespace Mivolix.Action
                 EncryptorData.Key = key;
                 EncryptorData.IV = iv;
 
-                using (MemoryStream fSource = new MemoryStream())
+                using (MemoryStream fDestination = new MemoryStream())
                 {
                     ICryptoTransform transform = EncryptorData.CreateEncryptor();
-                    using (CryptoStream EncryptStream = new CryptoStream(fSource, transform, CryptoStreamMode.Write))
+                    using (CryptoStream EncryptStream = new CryptoStream(fDestination, transform, CryptoStreamMode.Write))
                     {
                         byte[] data = System.Text.Encoding.UTF8.GetBytes(inputString);
 
-                        using (MemoryStream fileStrimInput = new MemoryStream(data))
+                        using (MemoryStream inputStream = new MemoryStream(data))
                         {
 
                             byte[] Buffer = new byte[1024];
                             int ReadLen;
 
-                            while ((ReadLen = fileStrimInput.Read(Buffer, 0, Buffer.Length)) > 0)
+                            while ((ReadLen = inputStream.Read(Buffer, 0, Buffer.Length)) > 0)
                             {
                                 EncryptStream.Write(Buffer, 0, ReadLen);
                             }
                         }
                     }
                     transform.Dispose();
-                    byte[] encryptedData = fSource.ToArray();
+                    byte[] encryptedData = fDestination.ToArray();
                     return Convert.ToBase64String(encryptedData);
                 }
             }
