@@ -29,7 +29,7 @@ namespace Mivolix.DocumentCapture.Action
 
 
     /// <summary>
-    /// Impelement SugarSyncAction
+    /// Implements SugarSyncAction
     /// </summary>
     [XmlRoot("SugarSyncAction")]
     public class SugarSyncActionImpl : IAction, IXmlSerializable
@@ -42,7 +42,7 @@ namespace Mivolix.DocumentCapture.Action
 
         private SugarSyncFolderType folderType;
 
-        private string _userId;
+        private string _userName;
 
         private string _password;
 
@@ -65,7 +65,7 @@ namespace Mivolix.DocumentCapture.Action
 
         string m_authKey = string.Empty;
 
-        string m_tempFolderUrl = string.Empty;
+        string m_userInformation = string.Empty;
 
         #region Construct
         /// <summary>
@@ -101,11 +101,11 @@ namespace Mivolix.DocumentCapture.Action
         {
             get
             {
-                return _userId;
+                return _userName;
             }
             set
             {
-                _userId = value;
+                _userName = value;
             }
         }
 
@@ -195,7 +195,7 @@ namespace Mivolix.DocumentCapture.Action
                     throw new ActionException(SugarSyncAction.Properties.Resources.GetLoginErrorMessage());
                 }
 
-                this.m_tempFolderUrl = this.GetUserInformation();
+                this.m_userInformation = this.GetUserInformation();
                 string url = string.Empty;
                 if (FolderType == SugarSyncFolderType.MagicBriefcase)
                 {
@@ -228,10 +228,10 @@ namespace Mivolix.DocumentCapture.Action
                         object changeFileName = info.GetProperty(TmpFileOriginalName);
                         if (changeFileName != null)
                         {
-                            string srt_ChgFileName = (string)changeFileName;
-                            if (!string.IsNullOrEmpty(srt_ChgFileName))
+                            string changedFileName = (string)changeFileName;
+                            if (!string.IsNullOrEmpty(changedFileName))
                             {
-                                url = this.UploadFolderPath(destUrl, srt_ChgFileName);
+                                url = this.UploadFolderPath(destUrl, changedFileName);
                             }
                         }
                     }
@@ -662,7 +662,7 @@ namespace Mivolix.DocumentCapture.Action
         {
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.XmlResolver = null;
-            xmlDocument.LoadXml(this.m_tempFolderUrl);
+            xmlDocument.LoadXml(this.m_userInformation);
             XmlNodeList nodes = xmlDocument.GetElementsByTagName(tagName);
             foreach (XmlNode node in nodes)
             {
@@ -706,10 +706,10 @@ namespace Mivolix.DocumentCapture.Action
             return uploadUrl + "/";
         }
 
-        private string PutFolder(string destFoler, string newFolderName)
+        private string PutFolder(string destFolder, string newFolderName)
         {
-            destFoler = this.UploadUrl(destFoler);
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(destFoler);
+            destFolder = this.UploadUrl(destFolder);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(destFolder);
             request.Method = "POST";
             request.Headers.Add("Authorization", this.m_authKey);
 
