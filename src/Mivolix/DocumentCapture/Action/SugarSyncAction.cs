@@ -272,10 +272,9 @@ namespace Mivolix.DocumentCapture.Action
         /// <returns></returns>
         private string UploadFolderPath(string url, string folderPath)
         {
-            string folderName = folderPath;
             int index = 0;
 
-            string[] folders = folderName.Split('/', '\\');
+            string[] folders = folderPath.Split('/', '\\');
             if (folders.Length > 0)
             {
                 if (string.IsNullOrEmpty(folders[0]))
@@ -467,7 +466,7 @@ namespace Mivolix.DocumentCapture.Action
                             {
                                 continue;
                             }
-                            string displayName = ((XmlElement)names[0]).InnerText.Trim();
+                            string displayName = names[0].InnerText.Trim();
                             if (string.Compare(fileName, displayName, StringComparison.OrdinalIgnoreCase) != 0)
                             {
                                 continue;
@@ -535,7 +534,7 @@ namespace Mivolix.DocumentCapture.Action
                             {
                                 continue;
                             }
-                            string displayName = ((XmlElement)names[0]).InnerText.Trim();
+                            string displayName = names[0].InnerText.Trim();
                             if (string.Compare(folderName, displayName, StringComparison.OrdinalIgnoreCase) != 0)
                             {
                                 continue;
@@ -609,16 +608,14 @@ namespace Mivolix.DocumentCapture.Action
             request.ContentLength = new FileInfo(fileName).Length;
 
             byte[] buffer = new byte[1024];
-            int dataRead = 0;
             using (Stream reqStr = request.GetRequestStream())
             {
                 int bytesRead;
                 using (FileStream fileStream = new System.IO.FileStream(fileName, FileMode.Open))
                 {
-                    while ((bytesRead = fileStream.Read(buffer, 0, 1024)) > 0)
+                    while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         reqStr.Write(buffer, 0, bytesRead);
-                        dataRead += bytesRead;
                     }
                 }
                 using (WebResponse response = request.GetResponse())
@@ -689,7 +686,7 @@ namespace Mivolix.DocumentCapture.Action
         private bool IsFileExist(string folderUrl, string fileName)
         {
             string resourceFileUrl = this.GetResourceFileUrl(folderUrl, fileName);
-            return !string.IsNullOrEmpty((resourceFileUrl));
+            return !string.IsNullOrEmpty(resourceFileUrl);
         }
 
         private bool IsFolderExist(string uploadFolderUrl, string folderName)
@@ -830,7 +827,7 @@ namespace Mivolix.DocumentCapture.Action
                 string password = reader.ReadElementString();
                 try
                 {
-                    this.Password = Mivolix.Action.EncryptUtility.DecryptString(password, ActionEncryptKey); ;
+                    this.Password = Mivolix.Action.EncryptUtility.DecryptString(password, ActionEncryptKey);
                                          
                 }
                 catch(System.Security.Cryptography.CryptographicException)
